@@ -9,8 +9,8 @@ public static class CardGrowth
 {
     public static BigInteger CostToReach(Card card, int currentRank, int targetRank)
     {
-        if (currentRank is < 0 or > Edition.MaxCardRank) throw new ArgumentOutOfRangeException(nameof(currentRank));
-        if (targetRank is < 0 or > Edition.MaxCardRank) throw new ArgumentOutOfRangeException(nameof(targetRank));
+        if (currentRank < 0 || currentRank > Edition.MaxCardRank) throw new ArgumentOutOfRangeException(nameof(currentRank));
+        if (targetRank < 0 || targetRank > Edition.MaxCardRank) throw new ArgumentOutOfRangeException(nameof(targetRank));
         BigInteger total = 0;
         // When targetRank is at or below currentRank the loop never runs and the cost is zero.
         for (int rank = currentRank; rank < targetRank; rank++)

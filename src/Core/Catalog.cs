@@ -1,5 +1,12 @@
 namespace SealedGauntlet.Core;
 
+public enum EffectKind { Damage, AllDamage, Block, Poison, AllPoison, Burn, AllBurn, Strength, Thorns, Heal, Draw, Energy, Weak, Vulnerable }
+
+/// <summary>
+/// In the order of Illustration.SchoolColors, which is indexed by the school's value.
+/// </summary>
+public enum School { Steel, Bastion, Ember, Venom, Arcane, Wild }
+
 /// <summary>
 /// One card effect with a base amount and a per-level growth; Growth 0 pins the amount across
 /// upgrades, as the weak and energy effects here use.

@@ -10,4 +10,24 @@ public sealed record Intent(string Label, int Damage, int Hits = 1, int Block = 
 /// frame, plus the numbers that came out.
 /// </summary>
 public sealed record CombatCue(CombatCueKind Kind, int EnemyIndex, string Label,
-    int Damage = 0, int Blocked = 0, int Armored = 0, int Thorns = 0);
+    int Damage = 0, int Blocked = 0, int Armored = 0, int Thorns = 0,
+    EffectKind Effect = EffectKind.Damage, int Amount = 0, IReadOnlyList<CombatImpact>? Targets = null,
+    IReadOnlyList<EffectKind>? DamageEffects = null);
+
+/// <summary>
+/// What one cue did to one enemy; Amount is the status stacks it added.
+/// </summary>
+public sealed record CombatImpact(int EnemyIndex, int Damage, int Blocked, int Amount = 0);
+
+/// <summary>
+/// The kind of cue, under the view's names; Game's names for the same cues stand beside them.
+/// </summary>
+public enum CombatCueKind
+{
+    PlayerHit, PlayerDamage = PlayerHit,
+    EnemyAttack, Hit = EnemyAttack,
+    EnemyDamageOverTime, EnemyPoison = EnemyDamageOverTime,
+    /// <summary>A card's effect on the player, or a status on the enemies in EnemyIndex or Targets.</summary>
+    PlayerEffect, PlayerTarget = PlayerEffect,
+    EnemyEffect, PlayerPoison, Fatigue
+}

@@ -24,14 +24,17 @@ public sealed class Profile
     /// unchanged.
     /// </summary>
     [JsonPropertyName("LifetimeShards")] public decimal LifetimeAcorns { get; set; }
-    public Dictionary<string, int> Owned { get; set; } = new();
+    /// <summary>
+    /// A new profile owns the copies of its starter deck.
+    /// </summary>
+    public Dictionary<string, int> Owned { get; set; } = Catalog.Starter.GroupBy(id => id).ToDictionary(g => g.Key, g => g.Count());
     public Dictionary<string, int> CardLevels { get; set; } = new();
     public Dictionary<string, int> Training { get; set; } = new();
     /// <summary>
     /// A fresh copy of the starter deck, so editing one profile's deck never alters the shared
     /// starter list.
     /// </summary>
-    public List<string> Deck { get; set; } = Cards.StarterDeck.ToList();
+    public List<string> Deck { get; set; } = Catalog.Starter.ToList();
 
     public int BestFloor { get; set; } = 1;
 

@@ -1,5 +1,7 @@
 namespace SealedGauntlet.Core;
 
+public enum RunPhase { Combat, Choice, Victory, Defeat, ReturnedToCamp }
+
 public sealed class Enemy
 {
     public string Name { get; set; } = "";

@@ -146,12 +146,3 @@ public partial class GameTooltipLayer : CanvasLayer
         tooltip.Position = position.Clamp(new Vector2(8, 8), (viewportSize - tooltipSize - new Vector2(8, 8)).Max(new Vector2(8, 8)));
     }
 }
-
-public partial class HandFanCard : TooltipButton
-{
-    internal Transform2D RestTransform;
-    internal Vector2 RestPosition;
-    internal float RestAngle;
-    public override bool _HasPoint(Vector2 point) =>
-        GetParent() is HandFan hf && hf.CardAt(GetTransform() * point) == this;
-}

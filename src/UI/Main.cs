@@ -71,4 +71,28 @@ public partial class Main : Control{
  sealed record PracticeReturn(
   Game Game,string Page,string DeckQuery,string DeckFilter,string Selection,
   string Query,string Filter,string Sort,bool OwnedOnly,bool InDeckOnly,int Target);
+ ref struct CombatRefreshState{public bool effects;}
+ ref struct EffectPlateState{public HBoxContainer row;public List<string> descriptions;}
+ /// <summary>The open modal panel, or null.</summary>
+ Control? overlay;
+ /// <summary>The fight view while a run is on.</summary>
+ Control? fight;
+ T? CombatNode<T>(string name)where T:Node=>fight?.FindChild(name,true,false) as T;
+ static IEnumerable<Node> Descendants(Node node)=>node.GetChildren().SelectMany(c=>Descendants(c).Prepend(c));
+ static HBoxContainer Row(int separation){var r=new HBoxContainer();r.AddThemeConstantOverride("separation",separation);return r;}
+ static Label Label(string text,int size,Godot.Color color){
+  var l=new Label{Text=text,MouseFilter=MouseFilterEnum.Ignore};l.AddThemeFontSizeOverride("font_size",size);l.AddThemeColorOverride("font_color",color);return l;}
+ /// <summary>A parchment plate with a style box of its own, so callers may reshape it.</summary>
+ static TooltipPanel ArenaPlate(Control child,int width){
+  var p=new TooltipPanel{CustomMinimumSize=new(width,0)};
+  p.AddThemeStyleboxOverride("panel",new StyleBoxFlat{BgColor=new("efe3c6"),BorderColor=new("b89f6f"),BorderWidthLeft=1,BorderWidthTop=1,BorderWidthRight=1,BorderWidthBottom=1,
+   CornerRadiusTopLeft=8,CornerRadiusTopRight=8,CornerRadiusBottomLeft=8,CornerRadiusBottomRight=8,ContentMarginLeft=8,ContentMarginRight=8,ContentMarginTop=4,ContentMarginBottom=4});
+  p.AddChild(child);return p;}
+ /// <summary>A row of symbol and value per status above zero; null when there is none.</summary>
+ HBoxContainer? CombatStatuses((EffectKind Kind,int Value)[] values){
+  var shown=values.Where(v=>v.Value>0).ToArray();if(shown.Length==0)return null;
+  var r=Row(8);
+  foreach(var (kind,value) in shown){var c=Row(2);c.TooltipText=$"{EffectSymbol.NameOf(kind)} {value}";
+   c.AddChild(new EffectSymbol{Kind=kind,CustomMinimumSize=new(20,20)});c.AddChild(Label(value.ToString(),15,TextColor));r.AddChild(c);}
+  return r;}
 }
