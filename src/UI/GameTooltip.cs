@@ -128,6 +128,13 @@ internal static class ControlExtensions
         return label;
     }
 
+    /// <summary>Fills the parent, inset by margin on every side.</summary>
+    public static T Full<T>(this T control, int margin = 0) where T : Control
+    {
+        control.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect, Control.LayoutPresetMode.Minsize, margin);
+        return control;
+    }
+
     public static Control WithThemeConstant(this Control control, string name, int value)
     {
         control.AddThemeConstantOverride(name, value);
