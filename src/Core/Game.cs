@@ -525,7 +525,7 @@ public sealed class Game
             if (observe is not null && (intent.Block > 0 || intent.Power > 0 || intent.Damage == 0))
                 observe(new(CombatCueKind.EnemyEffect, run.Enemies.IndexOf(enemy),
                     intent.Label + (intent.Block > 0 ? $" · +{intent.Block} block" : "") + (intent.Power > 0 ? $" · +{intent.Power} power" : ""),
-                    0, 0, 0, 0, EffectKind.Damage, 0));
+                    0, 0, 0, 0, intent.Block > 0 ? EffectKind.Block : EffectKind.Strength, intent.Block > 0 ? intent.Block : intent.Power));
             var before = run.Health;
             // A multi-hit attack stops once the player reaches 0 or thorns kill the attacker.
             for (var hit = 0; hit < intent.Hits && intent.Damage > 0 && run.Health > 0 && enemy.Alive; hit++)
@@ -545,7 +545,7 @@ public sealed class Game
                 run.PlayerPoison += intent.Poison;
                 if (intent.Poison > 0 && observe is not null)
                     observe(new(CombatCueKind.EnemyEffect, run.Enemies.IndexOf(enemy), $"Poison +{intent.Poison}",
-                        0, 0, 0, 0, EffectKind.Damage, 0));
+                        0, 0, 0, 0, EffectKind.Poison, intent.Poison));
             }
             Log(intent.Damage > 0 ? $"{enemy.Name}: {intent.Label}, {before - run.Health} health lost." : enemy.Name + ": " + intent.Label + ".");
             // Weak and Vulnerable decay only after that enemy has acted.

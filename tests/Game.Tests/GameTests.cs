@@ -172,7 +172,10 @@ public class GameTests
         run.Turn = 12;
         run.Enemies[0].Pattern = 1;
         run.Health = 2;
-        Assert.Null(game.EndTurn());
+        var cues = new List<CombatCue>();
+        Assert.Null(game.EndTurn(cues.Add));
+        Assert.Equal((CombatCueKind.EnemyEffect, EffectKind.Block, 9), (cues[0].Kind, cues[0].Effect, cues[0].Amount));
+        Assert.Equal(CombatCueKind.Fatigue, cues[^1].Kind);
         Assert.Equal(RunPhase.Defeat, run.Phase);
         Assert.StartsWith("Gauntlet fatigue", run.DefeatReason);
         Assert.False(game.Profile.InRun);
