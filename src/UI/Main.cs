@@ -282,8 +282,9 @@ public partial class Main : Control{
  void EndTurn(){
   var before=game.Run!.CopyForPreview();battleBeats.Clear();
   var result=game.EndTurn(cue=>{var after=game.Run!.CopyForPreview();battleBeats.Add(new(cue,before,after));before=after;});
-  message=result??"";if(result!=null||battleBeats.Count==0){if(result==null)Save();RefreshFight();return;}
-  Save();beatIndex=0;
+  message=result??"";if(result==null)Save();
+  if(result!=null||battleBeats.Count==0){RefreshFight();return;}
+  beatIndex=0;
   var fan=CombatNode<HandFan>("HandFan")!;fan.PresentationLocked=true;
   foreach(var c in fan.Cards){c.SetPresentationLock(true,c.Disabled);c.Disabled=true;}
   CombatNode<Button>("EndTurn")!.Disabled=true;
