@@ -219,8 +219,9 @@ public partial class Main : Control{
   actors.AddChild(Actor(new Illustration{Kind="hero"},"Hero","You"));
   for(var i=0;i<run.Enemies.Count;i++){
    var index=i;var e=run.Enemies[i];
-   var column=Actor(new Illustration{Kind="enemy",Species=e.Species,FitVisibleBounds=true},"Enemy"+i,e.Name);
+   var art=new Illustration{Kind="enemy",Species=e.Species,FitVisibleBounds=true};var column=Actor(art,"Enemy"+i,e.Name);
    column.MouseFilter=MouseFilterEnum.Stop;
+   column.MouseEntered+=()=>{art.Hovered=true;art.QueueRedraw();};column.MouseExited+=()=>{art.Hovered=false;art.QueueRedraw();};
    column.GuiInput+=input=>{if(input is InputEventMouseButton{Pressed:true,ButtonIndex:MouseButton.Left}&&game.Run!.Enemies[index].Alive){target=index;RefreshFight();}};
    actors.AddChild(column);}
   v.AddChild(Named(Label("",14,Muted),"Log"));
@@ -255,6 +256,7 @@ public partial class Main : Control{
   for(var i=0;i<run.Enemies.Count;i++){
    var e=run.Enemies[i];var art=CombatNode<Illustration>("EnemyPortrait_"+i)!;art.Selected=i==target;art.Fallen=!e.Alive;art.QueueRedraw();
    var holder=CombatNode<VBoxContainer>($"Enemy{i}Intent")!;Clear(holder);if(e.Alive&&run.Phase==RunPhase.Combat)holder.AddChild(IntentPlate(e));}
+  ShowActorMotion();
   var fan=CombatNode<HandFan>("HandFan")!;fan.PresentationLocked=false;fan.ClearCards();
   for(var i=0;i<run.Hand.Count;i++){
    var index=i;var card=Catalog.ById[run.Hand[i]];
@@ -293,11 +295,29 @@ public partial class Main : Control{
   var cue=battleBeats[beatIndex].Cue;beatTime=0;beatShown=false;
   var layer=new CombatCueLayer{Cue=cue,Effect=cue.Effect,EffectAmount=cue.Amount,Hero=CombatNode<Illustration>("Hero")!,Actors=Actors()}.Full();
   cueRoot.AddChild(layer);fadingBattleCues.Add(layer);}
+ /// <summary>
+ /// Each actor's hit flash and step from the cue layers that play, and 0 without them. A hurt actor
+ /// flashes at the impact and fades by the layer's end; an attacker steps toward the hero until the
+ /// impact and back after it.
+ /// </summary>
+ void ShowActorMotion(){
+  var hero=CombatNode<Illustration>("Hero");if(hero==null)return;
+  var enemies=Actors();Illustration? Enemy(int i)=>i>=0&&i<enemies.Length?enemies[i]:null;
+  foreach(var a in enemies.Append(hero)){a.HitFlash=a.ActionOffset=0;a.QueueRedraw();}
+  const float impact=CombatCueLayer.ImpactProgress;
+  foreach(var layer in fadingBattleCues){
+   var p=layer.Progress;var after=p<impact?0:1-(p-impact)/(1-impact);var cue=layer.Cue;
+   var hurt=layer.CardCues!=null?layer.CardCues.SelectMany(c=>c.Targets??[new CombatImpact(c.EnemyIndex,c.Damage,c.Blocked)]).Where(t=>t.Damage>0).Select(t=>Enemy(t.EnemyIndex))
+    :[cue.Kind is CombatCueKind.EnemyAttack or CombatCueKind.PlayerPoison or CombatCueKind.Fatigue?hero:cue.Kind==CombatCueKind.EnemyDamageOverTime?Enemy(cue.EnemyIndex):null];
+   foreach(var a in hurt.OfType<Illustration>())a.HitFlash=Math.Max(a.HitFlash,after);
+   if(layer.CardCues==null&&cue.Kind==CombatCueKind.EnemyAttack&&!Illustration.ReducedMotion&&Enemy(cue.EnemyIndex) is{} attacker)attacker.ActionOffset=-36*(p<impact?p/impact:after);}}
  void StopBeats(){battleBeats.Clear();foreach(var layer in fadingBattleCues){cueRoot.RemoveChild(layer);layer.QueueFree();}fadingBattleCues.Clear();}
  public override void _Process(double delta){
+  var playing=fadingBattleCues.Count>0;
   foreach(var layer in fadingBattleCues.ToArray()){
    layer.Progress=(float)Math.Min(1,layer.Progress+delta/CombatCueLayer.BeatSeconds);layer.QueueRedraw();
    if(layer.Progress>=1){fadingBattleCues.Remove(layer);cueRoot.RemoveChild(layer);layer.QueueFree();}}
+  if(playing)ShowActorMotion();
   foreach(var f in fadingCards.ToArray()){
    f.Elapsed+=delta;var t=(float)Math.Min(1,f.Elapsed/FadeSeconds);f.Card.Modulate=new(1,1,1,1-t);f.Card.Position+=new Vector2(0,-80*(float)delta);
    if(t>=1){fadingCards.Remove(f);f.Layer.RemoveChild(f.Card);f.Card.QueueFree();}}
