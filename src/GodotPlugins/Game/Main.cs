@@ -9,6 +9,10 @@ namespace GodotPlugins.Game
 {
     internal static class Main
     {
+        /// <summary>
+        /// Native entry point the engine looks up by this exact name; it must not let exceptions
+        /// escape into unmanaged code.
+        /// </summary>
         [UnmanagedCallersOnly(EntryPoint = "godotsharp_game_main_init")]
         private static godot_bool InitializeFromGameProject(IntPtr godotDllHandle, IntPtr outManagedCallbacks, IntPtr unmanagedCallbacks, int unmanagedCallbacksSize)
         {
