@@ -20,14 +20,14 @@ public sealed record CombatCue(CombatCueKind Kind, int EnemyIndex, string Label,
 public sealed record CombatImpact(int EnemyIndex, int Damage, int Blocked, int Amount = 0);
 
 /// <summary>
-/// The kind of cue, under the view's names; Game's names for the same cues stand beside them.
+/// The kind of cue, which tells the view what to draw.
 /// </summary>
 public enum CombatCueKind
 {
-    PlayerHit, PlayerDamage = PlayerHit,
-    EnemyAttack, Hit = EnemyAttack,
-    EnemyDamageOverTime, EnemyPoison = EnemyDamageOverTime,
+    PlayerHit,
+    EnemyAttack,
+    EnemyDamageOverTime,
     /// <summary>A card's effect on the player, or a status on the enemies in EnemyIndex or Targets.</summary>
-    PlayerEffect, PlayerTarget = PlayerEffect,
+    PlayerEffect,
     EnemyEffect, PlayerPoison, Fatigue
 }

@@ -408,7 +408,7 @@ public sealed class Game
             // No cue is sent when the target was already dead.
             if (impacts.Count == 0) return;
             var first = impacts[0];
-            observe(new(direct ? CombatCueKind.PlayerDamage : CombatCueKind.PlayerTarget, all ? -2 : targetIndex,
+            observe(new(direct ? CombatCueKind.PlayerHit : CombatCueKind.PlayerEffect, all ? -2 : targetIndex,
                 name, all ? 0 : first.Damage, all ? 0 : first.Blocked, 0, 0, kind, first.Amount,
                 all ? impacts : null));
         }
@@ -509,7 +509,7 @@ public sealed class Game
                 var before = enemy.Health; enemy.Health = Math.Max(0, enemy.Health - ticks);
                 Log($"{enemy.Name} takes {ticks} poison/burn damage.");
                 var source = enemy.Poison > 0 && enemy.Burn > 0 ? "Poison / burn" : enemy.Poison > 0 ? "Poison" : "Burn";
-                if (observe is not null) observe(new(CombatCueKind.EnemyPoison, run.Enemies.IndexOf(enemy), source,
+                if (observe is not null) observe(new(CombatCueKind.EnemyDamageOverTime, run.Enemies.IndexOf(enemy), source,
                     before - enemy.Health, 0, 0, 0, enemy.Poison > 0 ? EffectKind.Poison : EffectKind.Burn, 0,
                     null, enemy.Poison > 0 && enemy.Burn > 0 ? [EffectKind.Poison, EffectKind.Burn] : enemy.Poison > 0 ? [EffectKind.Poison] : [EffectKind.Burn]));
             }
@@ -535,7 +535,7 @@ public sealed class Game
                 // Thorns trigger on every hit, even a fully blocked one, and ignore enemy block.
                 if (run.Thorns > 0) enemy.Health = Math.Max(0, enemy.Health - run.Thorns);
                 if (observe is not null)
-                    observe(new(CombatCueKind.Hit, run.Enemies.IndexOf(enemy), intent.Label,
+                    observe(new(CombatCueKind.EnemyAttack, run.Enemies.IndexOf(enemy), intent.Label,
                         previousHealth - run.Health, previousBlock - run.Block, Math.Min(intent.Damage, run.Stats.Armor),
                         enemyHealth - enemy.Health, EffectKind.Damage, 0));
             }
