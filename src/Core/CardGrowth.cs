@@ -18,7 +18,7 @@ public static class CardGrowth
             decimal exact = Game.CardRankCost(card, rank);
             // Once a rank cost reaches this ceiling, every remaining rank is charged the same
             // value instead of looping on.
-            if (exact == 1_000_000_000_000_000_000_000_000_000m) return total + new BigInteger(exact) * (targetRank - rank);
+            if (exact == Game.MaximumCost) return total + new BigInteger(exact) * (targetRank - rank);
             total += new BigInteger(exact);
         }
         return total;

@@ -25,7 +25,7 @@ public sealed class Game
     /// <summary>
     /// Ceiling price returned by GrowingCost once a cost gets too large to convert.
     /// </summary>
-    public static readonly decimal MaximumCost = new (-402653184, -1613725636, 54210108, false, 0);
+    public static readonly decimal MaximumCost = 1_000_000_000_000_000_000_000_000_000m;
 
     public Game(Profile profile)
     {
