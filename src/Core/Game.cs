@@ -33,7 +33,7 @@ public sealed class Game
         Profile = profile;
         var current = Run;
         // A loaded run marked Defeat with health above 0 is moved to ReturnedToCamp.
-        if (current is not null && current.Phase == RunPhase.Defeat && current.Health > 0) Run!.Phase = RunPhase.ReturnedToCamp;
+        if (current is not null && current.Phase == RunPhase.Defeat && current.Health > 0) current.Phase = RunPhase.ReturnedToCamp;
     }
 
     public Profile Profile { get; }
@@ -291,9 +291,9 @@ public sealed class Game
             3 => (1.206, 1.13),
             4 => (1.3135, 1.195),
             5 => (1.424, 1.26),
-            _ => throw new InvalidOperationException("Demo complete! Continue your expedition in the full game.")
+            _ => throw new InvalidOperationException(Edition.EndMessage)
         };
-        if (run.Floor is < 1 or > 5) throw new InvalidOperationException("Demo complete! Continue your expedition in the full game.");
+        if (run.Floor is < 1 or > Edition.LastEncounter) throw new InvalidOperationException(Edition.EndMessage);
         // Starting any fight at full health raises the checkpoint that Boss Skip later uses.
         if (run.Health == run.Stats.MaxHealth) Profile.FullHealthCheckpoint = Math.Max(Profile.FullHealthCheckpoint, run.Floor);
         // Block, energy, Strength, Thorns and player poison reset every fight; only health carries
@@ -585,8 +585,8 @@ public sealed class Game
     public string? Continue()
     {
         var run = Run; if (run is null || run.Phase != RunPhase.Victory) return "Finish this fight first.";
-        if (Edition.DemoFinished(Profile)) return "Demo complete! Continue your expedition in the full game.";
-        Run!.Floor = Run.NextFloor; BeginFight(); return null;
+        if (Edition.DemoFinished(Profile)) return Edition.EndMessage;
+        run.Floor = run.NextFloor; BeginFight(); return null;
     }
     /// <summary>
     /// Acorns were banked at each victory, so a defeat takes nothing back.
