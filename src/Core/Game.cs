@@ -64,15 +64,15 @@ public sealed class Game
         var card = Catalog.ById[current.Hand[handIndex]];
         if (card.NeedsTarget && (targetIndex < 0 || targetIndex >= current.Enemies.Count || !current.Enemies[targetIndex].Alive)) return null;
         // The preview runs on a copy of the run, wrapped in a throwaway Game whose Profile holds
-        // only that copy, so ResolveEffect, Draw and GetIntent change r rather than the live run.
-        // Draw shuffles advance only the copy's RandomState.
-        var r = current.CopyForPreview();
-        var preview = new Game(new Profile { Run = r });
-        var target = card.NeedsTarget ? r.Enemies[targetIndex] : null;
+        // only that copy, so ResolveEffect, Draw and GetIntent change the working copy, not the
+        // live run. Draw shuffles advance only the copy's RandomState.
+        var working = current.CopyForPreview();
+        var preview = new Game(new Profile { Run = working });
+        var target = card.NeedsTarget ? working.Enemies[targetIndex] : null;
         // Mirrors Play: the card leaves the hand and its energy is paid before any effect, so Draw
         // and Energy lines show the state after the card is played.
-        r.Hand.RemoveAt(handIndex);
-        r.Energy -= card.Energy;
+        working.Hand.RemoveAt(handIndex);
+        working.Energy -= card.Energy;
         var lines = new List<CardPreviewLine>();
         var immediate = new List<CardPreviewLine>();
         foreach (var effect in card.Effects)
@@ -80,17 +80,17 @@ public sealed class Game
             var start = lines.Count;
             // Snapshot per effect, so each line shows only this effect's change, on top of earlier
             // effects of the same card (for example, damage after a preceding Vulnerable).
-            var before = r.CopyForPreview();
-            var amount = effect.At(r.Level(card.Id));
+            var before = working.CopyForPreview();
+            var amount = effect.At(working.Level(card.Id));
             preview.ResolveEffect(effect.Kind, amount, target);
             var all = effect.Kind is EffectKind.AllDamage or EffectKind.AllPoison or EffectKind.AllBurn;
             if (all || effect.Kind is EffectKind.Damage or EffectKind.Poison or EffectKind.Burn or EffectKind.Weak or EffectKind.Vulnerable)
             {
-                var indexes = all ? Enumerable.Range(0, r.Enemies.Count).Where(i => before.Enemies[i].Alive) : new[] { targetIndex };
+                var indexes = all ? Enumerable.Range(0, working.Enemies.Count).Where(i => before.Enemies[i].Alive) : new[] { targetIndex };
                 foreach (var index in indexes)
                 {
                     var old = before.Enemies[index];
-                    var now = r.Enemies[index];
+                    var now = working.Enemies[index];
                     var prefix = all ? $"{index + 1}: " : "";
                     var subject = $"Enemy {index + 1} · {old.Name}. ";
                     if (!old.Alive)
@@ -138,7 +138,7 @@ public sealed class Game
                 // immediate list. The detailed lines stay in the full list.
                 if (all)
                 {
-                    var living = Enumerable.Range(0, r.Enemies.Count).Where(i => before.Enemies[i].Alive).ToArray();
+                    var living = Enumerable.Range(0, working.Enemies.Count).Where(i => before.Enemies[i].Alive).ToArray();
                     if (living.Length > 0)
                     {
                         var damage = effect.Kind == EffectKind.AllDamage;
@@ -146,12 +146,12 @@ public sealed class Game
                         // values are the resulting stack counts. Differing values show as a range,
                         // e.g. "8–12" when only one enemy is Vulnerable.
                         var values = living.Select(i => damage ? DirectDamage(amount + before.Strength, before.Enemies[i]) :
-                            (effect.Kind == EffectKind.AllPoison ? r.Enemies[i].Poison : r.Enemies[i].Burn)).ToArray();
+                            (effect.Kind == EffectKind.AllPoison ? working.Enemies[i].Poison : working.Enemies[i].Burn)).ToArray();
                         var low = values.Min(); var high = values.Max(); var planned = low == high ? $"{low}" : $"{low}–{high}";
                         var change = damage ? $"{planned} damage to ALL" : $"+{amount} {(effect.Kind == EffectKind.AllPoison ? "poison" : "burn")} to ALL";
                         var consequence = string.Join(" · ", living.Select((index, valueIndex) => damage
-                            ? $"{index + 1}: {(before.Enemies[index].Health > r.Enemies[index].Health ? "−" : "")}{before.Enemies[index].Health - r.Enemies[index].Health} HP" +
-                              $"{(before.Enemies[index].Block == r.Enemies[index].Block ? "" : $" ({before.Enemies[index].Block - r.Enemies[index].Block} blocked)")}"
+                            ? $"{index + 1}: {(before.Enemies[index].Health > working.Enemies[index].Health ? "−" : "")}{before.Enemies[index].Health - working.Enemies[index].Health} HP" +
+                              $"{(before.Enemies[index].Block == working.Enemies[index].Block ? "" : $" ({before.Enemies[index].Block - working.Enemies[index].Block} blocked)")}"
                             : $"{index + 1}: {values[valueIndex]} damage"));
                         if (!damage) consequence = "Turn end · " + consequence;
                         immediate.Add(new(effect.Kind, damage ? $"{planned}" : $"+{amount}", change, consequence, "", damage ? high - amount : 0));
@@ -163,15 +163,15 @@ public sealed class Game
             {
                 switch (effect.Kind)
                 {
-                    case EffectKind.Block: lines.Add(new(effect.Kind, "+" + amount, "+" + amount + " block → " + r.Block, "", $"Block {before.Block} → {r.Block}." + (r.Stats.Armor > 0 ? $" Your {r.Stats.Armor} armor reduces each incoming hit before block." : "")));
+                    case EffectKind.Block: lines.Add(new(effect.Kind, "+" + amount, "+" + amount + " block → " + working.Block, "", $"Block {before.Block} → {working.Block}." + (working.Stats.Armor > 0 ? $" Your {working.Stats.Armor} armor reduces each incoming hit before block." : "")));
                         break;
-                    case EffectKind.Strength: lines.Add(new(effect.Kind, "+" + amount, $"+{amount} Strength → {r.Strength}", $"Direct hits +{r.Strength} damage", "Lasts this fight. Adds damage to each subsequent direct card hit.")); break;
-                    case EffectKind.Thorns: lines.Add(new(effect.Kind, "+" + amount, $"+{amount} thorns → {r.Thorns}", $"Returns {r.Thorns} damage per hit", "Lasts this fight. Bypasses enemy block, even when you block the attack.")); break;
-                    case EffectKind.Heal: { var healed = r.Health - before.Health; lines.Add(new(effect.Kind, "+" + healed, $"Restore {healed} health", $"{before.Health} → {r.Health} HP", $"Base healing {amount}; capped by your {r.Stats.MaxHealth} maximum health.", healed - amount)); break; }
+                    case EffectKind.Strength: lines.Add(new(effect.Kind, "+" + amount, $"+{amount} Strength → {working.Strength}", $"Direct hits +{working.Strength} damage", "Lasts this fight. Adds damage to each subsequent direct card hit.")); break;
+                    case EffectKind.Thorns: lines.Add(new(effect.Kind, "+" + amount, $"+{amount} thorns → {working.Thorns}", $"Returns {working.Thorns} damage per hit", "Lasts this fight. Bypasses enemy block, even when you block the attack.")); break;
+                    case EffectKind.Heal: { var healed = working.Health - before.Health; lines.Add(new(effect.Kind, "+" + healed, $"Restore {healed} health", $"{before.Health} → {working.Health} HP", $"Base healing {amount}; capped by your {working.Stats.MaxHealth} maximum health.", healed - amount)); break; }
                     // The number drawn can fall below the base when the hand reaches 12 or both
                     // piles run out. The shortfall goes into the last field as a negative number.
-                    case EffectKind.Draw: { var drawn = r.Hand.Count - before.Hand.Count; lines.Add(new(effect.Kind, "+" + drawn, $"Draw {drawn} card{(drawn == 1 ? "" : "s")}", "", $"Base draw {amount}. After playing this card: {r.Hand.Count}/12 hand slots used; {before.DrawPile.Count + before.Discard.Count} cards available to draw. The played card cannot draw itself.", drawn - amount)); break; }
-                    case EffectKind.Energy: lines.Add(new(effect.Kind, "+" + amount, $"+{amount} energy → {r.Energy}", "", $"Energy after paying this card's {card.Energy} cost and resolving preceding effects: {before.Energy} → {r.Energy}.")); break;
+                    case EffectKind.Draw: { var drawn = working.Hand.Count - before.Hand.Count; lines.Add(new(effect.Kind, "+" + drawn, $"Draw {drawn} card{(drawn == 1 ? "" : "s")}", "", $"Base draw {amount}. After playing this card: {working.Hand.Count}/12 hand slots used; {before.DrawPile.Count + before.Discard.Count} cards available to draw. The played card cannot draw itself.", drawn - amount)); break; }
+                    case EffectKind.Energy: lines.Add(new(effect.Kind, "+" + amount, $"+{amount} energy → {working.Energy}", "", $"Energy after paying this card's {card.Energy} cost and resolving preceding effects: {before.Energy} → {working.Energy}.")); break;
                 }
                 immediate.AddRange(lines.Skip(start));
             }
