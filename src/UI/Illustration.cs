@@ -91,7 +91,7 @@ public partial class Illustration : Control
             return;
         }
         var actor = Kind is "hero" or "enemy";
-        var padding = FitVisibleBounds ? 8f : actor ? 4 : 0;
+        var padding = FitVisibleBounds ? ActorPadding : actor ? 4 : 0;
         // Clamped to at least 1x1 so a tiny control never yields zero or negative sizes.
         var available = (Size - Vector2.One * padding * 2).Max(Vector2.One);
         if (MaximumImageSize != Vector2.Zero) available = available.Min(MaximumImageSize);
