@@ -33,12 +33,12 @@ public partial class ForestJourney : Control
 		// An empty control would make cover zero and the view size undefined.
 		if (Size.X <= 0 || Size.Y <= 0) return;
 		var art = SoftClayArt.Get("scenes/journey.png");
-		var art2 = art.GetSize();
+		var artSize = art.GetSize();
 		// Scales the art to cover both axes, zooming a further 2% to 7% as Progress rises.
-		float cover = Math.Max(Size.X / art2.X, Size.Y / art2.Y) * (1.02f + Progress * .05f);
+		float cover = Math.Max(Size.X / artSize.X, Size.Y / artSize.Y) * (1.02f + Progress * .05f);
 		var view = Size / cover;
 		// The view stays on the art's bottom edge and pans from 35% to 60% of the spare width.
-		var viewPos = new Vector2((art2.X - view.X) * (.35f + Progress * .25f), art2.Y - view.Y);
+		var viewPos = new Vector2((artSize.X - view.X) * (.35f + Progress * .25f), artSize.Y - view.Y);
 		var tint = DepthTint(FromFloor).Lerp(DepthTint(ToFloor), Progress);
 		DrawTextureRectRegion(art, new Rect2(Vector2.Zero, Size), new Rect2(viewPos, view), tint);
 		// Twelve 9px bands darken the top 108px, fading downward.
@@ -49,7 +49,7 @@ public partial class ForestJourney : Control
 		var figureBounds = SoftClayArt.VisibleBounds(playerArt);
 		// The walk runs from (0.18, 0.91) to (0.68, 0.66) in art fractions, mapped into the
 		// panned, scaled view.
-		var playerPos = (new Vector2(.18f + p * .5f, .91f - p * .25f) * art2 - viewPos) * cover;
+		var playerPos = (new Vector2(.18f + p * .5f, .91f - p * .25f) * artSize - viewPos) * cover;
 		// The figure is capped at 135px or 51% of height and shrinks by 38% to suggest distance.
 		var drawHeight = Math.Min(135f, Size.Y * 0.51f) * (1 - p * .38f);
 		var drawSize = figureBounds.Size * (drawHeight / figureBounds.Size.Y);

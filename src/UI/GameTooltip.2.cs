@@ -75,7 +75,6 @@ public partial class GameTooltipLayer : CanvasLayer
     public override void _Process(double delta)
     {
         var viewport = GetViewport();
-        var currentPointer = pointerPosition;
         var control = viewport.GuiGetHoveredControl();
         // Walks up from the hovered control to the nearest ancestor that has a help card or
         // non-blank text; Godot reports the innermost control, which may be a plain child.
@@ -88,7 +87,7 @@ public partial class GameTooltipLayer : CanvasLayer
         }
         // A tooltip is reset only when the pointer strays more than 4 pixels from where the hover
         // started, so small jitter keeps it open and the delay running.
-        bool pointerMoved = currentPointer.DistanceTo(hoverPosition) > 4;
+        bool pointerMoved = pointerPosition.DistanceTo(hoverPosition) > 4;
         // After a click, key press or focus loss, nothing reappears until the pointer moves past
         // that threshold, even over the same control.
         if (dismissed && !pointerMoved) return;
@@ -125,14 +124,14 @@ public partial class GameTooltipLayer : CanvasLayer
         var viewportSize = GetViewport().GetVisibleRect().Size;
         var tooltipSize = tooltip.Size;
         var position = hoverPosition + new Vector2(16, 20);
-        if (owner is HandFanCard hfc)
+        if (owner is HandFanCard card)
         {
-            var rt = hfc.GetGlobalTransform();
-            var origin = rt * Vector2.Zero;
+            var transform = card.GetGlobalTransform();
+            var origin = transform * Vector2.Zero;
             // Beside a hand card, the tooltip goes 12 pixels right of the card's transformed far
             // corner, level with its top; if that overflows the right margin, it flips to the left
             // side.
-            position = new Vector2((rt * hfc.Size).X + 12, origin.Y);
+            position = new Vector2((transform * card.Size).X + 12, origin.Y);
             if (position.X + tooltipSize.X > viewportSize.X - 8)
                 position.X = origin.X - tooltipSize.X - 12;
             // Keeps an 8-pixel margin; Max stops the upper bound falling below the lower when the

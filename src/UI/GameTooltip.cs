@@ -92,16 +92,16 @@ public static class GameTooltip
         container.AddChild(new HSeparator { MouseFilter = Control.MouseFilterEnum.Ignore }
             .WithStyleboxOverride("separator", new StyleBoxLine { Color = new Color("456057"), Thickness = 1 }));
 
-        foreach (var (Heading, Detail) in card.ExplainEffects())
+        foreach (var (term, meaning) in card.ExplainEffects())
         {
-            // Headings and details are inserted into BBCode as is, so brackets in them would be
+            // Terms and meanings are inserted into BBCode as is, so brackets in them would be
             // parsed as tags.
             container.AddChild(new RichTextLabel
             {
                 BbcodeEnabled = true, FitContent = true, ScrollActive = false,
                 CustomMinimumSize = new Vector2(ContentWidth, 0), Size = new Vector2(ContentWidth, 0),
                 AutowrapMode = TextServer.AutowrapMode.Word, MouseFilter = Control.MouseFilterEnum.Ignore,
-                Text = "[color=#dfbc7c][b]" + Heading + "[/b][/color]  " + Detail
+                Text = "[color=#dfbc7c][b]" + term + "[/b][/color]  " + meaning
             }.WithOverrides(14, "e0e8e2"));
         }
         return container;
@@ -144,7 +144,7 @@ internal static class ControlExtensions
     /// <summary>
     /// Generic so the caller keeps the concrete control type for chaining into AddChild.
     /// </summary>
-    public static STheme WithStyleboxOverride<STheme>(this STheme control, string name, StyleBox box) where STheme : Control
+    public static T WithStyleboxOverride<T>(this T control, string name, StyleBox box) where T : Control
     {
         control.AddThemeStyleboxOverride(name, box);
         return control;
