@@ -1,5 +1,4 @@
 using Godot;
-using System.Linq;
 using SealedGauntlet.Core;
 
 namespace SealedGauntlet.UI;

@@ -1,11 +1,6 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Text.Json;
 using Godot;
 using SealedGauntlet.Core;
-using SealedGauntlet.Data;
 
 namespace SealedGauntlet.UI
 {

@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 using Godot;
 using SealedGauntlet.Core;
 using SealedGauntlet.Data;
-using Core = SealedGauntlet.Core;
 using static SealedGauntlet.Core.GameText;
 
 namespace SealedGauntlet.UI;
