@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.InteropServices;
 using Godot;
 using SealedGauntlet.Core;
 using SealedGauntlet.Data;
@@ -50,7 +49,7 @@ public partial class Main : Control{
   // otherwise still show beside the new one.
   if(stale!=null){holder.RemoveChild(stale);stale.QueueFree();}
   var row=CombatStatuses(values);if(row!=null){row.Name="CombatStatuses";holder.AddChild(row);}}
- TooltipPanel CompactPlate(Control child,[Optional,DefaultParameterValue(0)]int width,ref EffectPlateState scope){
+ TooltipPanel CompactPlate(Control child,int width,ref EffectPlateState scope){
   var panel=ArenaPlate(child,width);
   var style=(StyleBoxFlat)panel.GetThemeStylebox("panel");
   style.ContentMarginTop=style.ContentMarginBottom=1;panel.CustomMinimumSize=new(width,26);return panel;}
